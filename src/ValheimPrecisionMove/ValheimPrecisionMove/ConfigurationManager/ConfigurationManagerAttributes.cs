@@ -1,0 +1,8 @@
+namespace ValheimPrecisionMove;
+
+#pragma warning disable
+// Used in GUI
+public class ConfigurationManagerAttributes
+{
+    public int? Order;
+}

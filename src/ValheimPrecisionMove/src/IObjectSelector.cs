@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace ValheimPrecisionMove;
+
+public interface IObjectSelector
+{
+    Transform Select(Transform transform);
+}

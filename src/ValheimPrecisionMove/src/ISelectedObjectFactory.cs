@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace ValheimPrecisionMove;
+
+public interface ISelectedObjectFactory
+{
+    ISelectedObject Create(Transform transform);
+}
