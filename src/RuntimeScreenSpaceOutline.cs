@@ -147,7 +147,7 @@ public class RuntimeScreenSpaceOutline : MonoBehaviour {
 
     _maskMaterial.SetFloat(DepthBiasProperty, depthBias);
   }
-  public void OnObjectAdded(GameObject target, Index index, long secondaryId) {
+  public void OnObjectAdded(GameObject target, Index index, long secondaryId = 0) {
     if (target == null) {
       return;
     }
@@ -173,7 +173,7 @@ public class RuntimeScreenSpaceOutline : MonoBehaviour {
     _selectedRenderers.Add(target, new SelectedObjectRenderers(index, secondaryId, renderers));
     RebuildCommandBuffer();
   }
-  public void OnObjectRemoved(GameObject target, Index index, long secondaryId) {
+  public void OnObjectRemoved(GameObject target, Index index, long secondaryId = 0) {
     if (target == null || !_selectedRenderers.TryGetValue(target, out var entry)) {
       return;
     }
@@ -194,7 +194,7 @@ public class RuntimeScreenSpaceOutline : MonoBehaviour {
     _selectedRenderers.Remove(target);
     RebuildCommandBuffer();
   }
-  public void OnSelectionReplaced(IEnumerable<ISelectedObject> newSelection, Index index, long secondaryId) {
+  public void OnSelectionReplaced(IEnumerable<ISelectedObject> newSelection, Index index, long secondaryId = 0) {
     var toRemove = new List<GameObject>();
     foreach (var (go, entry) in _selectedRenderers) {
       if (index == Index.Primary) {

@@ -471,7 +471,7 @@ namespace ValheimPrecisionMove
                         return renderer.bounds.center;
                     return transform.position;
 
-                case RuntimeGizmoController.EPivotMode.Origin:
+                case RuntimeGizmoController.EPivotMode.Pivot:
                     return transform.position;
             }
         }

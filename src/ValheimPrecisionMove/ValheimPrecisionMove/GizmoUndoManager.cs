@@ -20,6 +20,13 @@ namespace ValheimPrecisionMove
         private readonly LinkedList<IUndoCommand> undoStack = new LinkedList<IUndoCommand>();
         private readonly Stack<IUndoCommand> redoStack = new Stack<IUndoCommand>();
 
+        internal void Update()
+        {
+            if (Keyboard.current == null) return;
+            if (Keyboard.current[undoKey].wasPressedThisFrame) Undo();
+            if (Keyboard.current[redoKey].wasPressedThisFrame) Redo();
+        }
+
         // Called every time a new change is recorded
         public void RegisterCommand(IUndoCommand command)
         {
