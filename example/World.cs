@@ -43,11 +43,11 @@ public class World : IDisposable
         Resources.Register("fonts/norse/Norsebold", new Font { name = "Norsebold" });
         AssetBundle.Register("PrecisionMove", BuildPrefab());
 
-        AddPiece("wall_a", new Vector3(-2, 0.5f, 0));
-        AddPiece("wall_b", new Vector3(0, 0.5f, 0));
-        AddPiece("wall_c", new Vector3(2, 0.5f, 0));
-        AddPiece("stone_fixed", new Vector3(-2, 2.5f, 1)).GetComponent<Piece>().m_canBeRemoved = false;
-        AddPiece("cart", new Vector3(2, 2.5f, 1), VehicleLayer);
+        AddPiece("wall_a", new Vector3(-2, 0, 1));
+        AddPiece("wall_b", new Vector3(0, 0, 1));
+        AddPiece("wall_c", new Vector3(2, 0, 1));
+        AddPiece("stone_fixed", new Vector3(-2, 2, 2)).GetComponent<Piece>().m_canBeRemoved = false;
+        AddPiece("cart", new Vector3(2, 2, 2), VehicleLayer);
 
         Plugin = new GameObject("BepInEx_Manager").AddComponent<PrecisionMove>();
     }
@@ -61,7 +61,7 @@ public class World : IDisposable
     public string At(Vector3 p)
     {
         var s = Camera.WorldToScreenPoint(p);
-        return string.Create(CultureInfo.InvariantCulture, $"{s.x:0.#} {s.y:0.#}");
+        return string.Create(CultureInfo.InvariantCulture, $"{s.x:0.###} {s.y:0.###}");
     }
 
     public static GameObject AddPiece(string name, Vector3 position, int layer = PieceLayer)
@@ -74,6 +74,7 @@ public class World : IDisposable
         go.AddComponent<WearNTear>();
         var model = Build("model", go.transform);
         model.layer = layer;
+        model.transform.localPosition = new Vector3(0, 0.5f, 0);
         model.AddComponent<MeshFilter>().sharedMesh = Resources.GetBuiltinResource<Mesh>("Cube.fbx");
         model.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Piece"));
         model.AddComponent<BoxCollider>();

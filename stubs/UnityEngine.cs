@@ -202,7 +202,7 @@ namespace UnityEngine
 
         public Transform parent { get => parentValue; set => SetParent(value, true); }
         public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
+        public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
 
         public void SetParent(Transform newParent, bool worldPositionStays = true)
         {
