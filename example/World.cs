@@ -135,9 +135,9 @@ public class World : IDisposable
             Build("Label", go.transform, typeof(RectTransform), typeof(Text)).GetComponent<Text>().text = name;
             return go.GetComponent<T>();
         }
-        Button Action(string name, float x, string tip, Transform parent = null)
+        Button Action(string name, Vector2 at, string tip, Transform parent = null)
         {
-            var button = Control<Button>(name, new Vector2(x, 690), parent);
+            var button = Control<Button>(name, at, parent);
             Set(button.gameObject.AddComponent<ButtonTooltip>(), "tooltipMessage", tip);
             return button;
         }
@@ -157,18 +157,18 @@ public class World : IDisposable
         ui.snapRotateSizeSlider.maxValue = 8;
         ui.snapRotateSizeSlider.wholeNumbers = true;
         ui.snapRotateSizeInput = Control<InputField>("SnapRotateSizeInput", new Vector2(830, 690));
-        ui.resetSnapButton = Action("ResetSnapButton", 940, "Reset the snap sizes");
-        ui.undoButton = Action("UndoButton", 1050, "Undo");
-        ui.redoButton = Action("RedoButton", 1160, "Redo");
+        ui.resetSnapButton = Action("ResetSnapButton", new Vector2(940, 690), "Reset the snap sizes");
+        ui.undoButton = Action("UndoButton", new Vector2(1050, 690), "Undo");
+        ui.redoButton = Action("RedoButton", new Vector2(1160, 690), "Redo");
 
         var menu = Build("ActionsMenu", canvas.transform, typeof(RectTransform));
         var menuButton = Control<Button>("MenuButton", new Vector2(1220, 640), menu.transform);
         var content = Control<RectTransform>("MenuContent", new Vector2(1180, 560), menu.transform);
         content.sizeDelta = new Vector2(160, 120);
-        ui.repairButton = Action("RepairButton", 0, "Repair the selected pieces", content);
-        ui.duplicateButton = Action("DuplicateButton", 0, "Duplicate the selected pieces", content);
-        ui.deleteButton = Action("DeleteButton", 0, "Delete the selected pieces", content);
-        ui.resetButton = Action("ResetButton", 0, "Put the selected pieces back where they were when selected", content);
+        ui.repairButton = Action("RepairButton", new Vector2(0, 45), "Repair the selected pieces", content);
+        ui.duplicateButton = Action("DuplicateButton", new Vector2(0, 15), "Duplicate the selected pieces", content);
+        ui.deleteButton = Action("DeleteButton", new Vector2(0, -15), "Delete the selected pieces", content);
+        ui.resetButton = Action("ResetButton", new Vector2(0, -45), "Put the selected pieces back where they were when selected", content);
         var dropdownMenu = menu.AddComponent<CustomDropdownMenu>();
         Set(dropdownMenu, "toggleButton", menuButton);
         Set(dropdownMenu, "dropdownContent", content.gameObject);
@@ -203,7 +203,10 @@ public class World : IDisposable
             case "hold": InputState.SetKey(K(), true); break;
             case "release": InputState.SetKey(K(), false); break;
             case "key": InputState.SetKey(K(), true); InputState.SetKey(K(), false); break;
-            case "click": EventSystem.current.Click(Ui(a[1])); break;
+            case "click":
+                InputState.MoveMouse(Ui(a[1]).transform.position);
+                EventSystem.current.Click(Ui(a[1]));
+                break;
             case "choose": Ui<Dropdown>(a[1]).value = int.Parse(a[2]); break;
             case "slide": Ui<Slider>(a[1]).value = F(2); break;
             case "type":

@@ -134,6 +134,7 @@ namespace UnityEngine
 
         internal override void OnDestroyed()
         {
+            if (destroyed) return;
             var t = transform;
             foreach (var child in t.children.ToArray()) child.gameObject.OnDestroyed();
             foreach (var c in components.ToArray()) c.OnDestroyed();
@@ -340,14 +341,20 @@ namespace UnityEngine
 
         public static void Reset()
         {
-            foreach (var go in objects.Where(g => g.transform.parent == null).ToArray()) Object.Destroy(go);
-            objects.Clear();
-            behaviours.Clear();
-            Resources.assets.Clear();
-            Camera.all.Clear();
-            Physics.colliders.Clear();
-            InputSystem.InputState.Reset();
-            EventSystems.EventSystem.current = null;
+            try
+            {
+                foreach (var go in objects.Where(g => g.transform.parent == null).ToArray()) Object.Destroy(go);
+            }
+            finally
+            {
+                objects.Clear();
+                behaviours.Clear();
+                Resources.assets.Clear();
+                Camera.all.Clear();
+                Physics.colliders.Clear();
+                InputSystem.InputState.Reset();
+                EventSystems.EventSystem.current = null;
+            }
         }
 
         internal static T Clone<T>(T original, Action<Transform> place) where T : Object

@@ -15,8 +15,8 @@ namespace ValheimPrecisionMove;
 public class PrecisionMove : BaseUnityPlugin
 {
     public const string GUID = "cydator.valheim.precisionmove";
-    private const string RPC_UpdatePiece = "PrecisionMove_UpdatePiece";
-    private const string RPC_SelectionChanged = "PrecisionMove_SelectionChanged";
+    public const string RPC_UpdatePiece = "PrecisionMove_UpdatePiece";
+    public const string RPC_SelectionChanged = "PrecisionMove_SelectionChanged";
 
     public enum ZDOAction { Move, Rotate }
     public enum ZDOSelectionAction { Select, Deselect }
