@@ -31,7 +31,6 @@ namespace UnityEngine
         public static T FindFirstObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
             PlayerLoop.objects.Where(g => g.activeInHierarchy).SelectMany(g => g.components.Prepend<Object>(g)).OfType<T>().Distinct().ToArray();
-        public override string ToString() => name;
     }
 
     public enum FindObjectsSortMode { None, InstanceID }
@@ -202,7 +201,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform parent { get => parentValue; set => SetParent(value, true); }
-        public int childCount => children.Count;
         public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
 
         public void SetParent(Transform newParent, bool worldPositionStays = true)

@@ -286,7 +286,6 @@ namespace UnityEngine
     {
         internal Dictionary<int, object> properties = new();
         public void SetColor(int id, Color c) => properties[id] = c;
-        public Color GetColor(int id) => properties.TryGetValue(id, out var v) ? (Color)v : default;
     }
 
     public class Renderer : Component
