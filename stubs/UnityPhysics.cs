@@ -170,8 +170,7 @@ namespace UnityEngine
                 Vector3 lo = new(float.MaxValue, float.MaxValue, float.MaxValue), hi = -lo;
                 for (int i = 0; i < 8; i++)
                 {
-                    Vector3 corner = b.center + Vector3.Scale(b.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
-                    Vector3 local = inverse * (corner - center);
+                    Vector3 local = inverse * (b.Corner(i) - center);
                     lo = Vector3.Min(lo, local); hi = Vector3.Max(hi, local);
                 }
                 return lo.x <= halfExtents.x && hi.x >= -halfExtents.x && lo.y <= halfExtents.y && hi.y >= -halfExtents.y
@@ -245,7 +244,7 @@ namespace UnityEngine
         public static Mesh Box(Vector3 size)
         {
             var m = new Mesh { name = "Cube" };
-            m.vertices = Enumerable.Range(0, 8).Select(i => Vector3.Scale(size * 0.5f, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))).ToArray();
+            m.vertices = Enumerable.Range(0, 8).Select(new Bounds(Vector3.zero, size).Corner).ToArray();
             m.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
             m.RecalculateBounds();
             return m;
@@ -306,7 +305,7 @@ namespace UnityEngine
                 if (mesh == null) return new Bounds(transform.position, Vector3.zero);
                 var b = new Bounds(transform.TransformPoint(mesh.bounds.center), Vector3.zero);
                 for (int i = 0; i < 8; i++)
-                    b.Encapsulate(transform.TransformPoint(mesh.bounds.center + Vector3.Scale(mesh.bounds.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
+                    b.Encapsulate(transform.TransformPoint(mesh.bounds.Corner(i)));
                 return b;
             }
         }
