@@ -23,14 +23,12 @@ namespace UnityEngine
         internal virtual void OnDestroyed() => destroyed = true;
 
         public static T Instantiate<T>(T original) where T : Object => PlayerLoop.Clone(original, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            return PlayerLoop.Clone(original, t => { t.position = position; t.rotation = rotation; });
-        }
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
+            PlayerLoop.Clone(original, t => { t.position = position; t.rotation = rotation; });
 
         public static T FindFirstObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
-            PlayerLoop.objects.Where(g => g.activeInHierarchy).SelectMany(g => g.components.Prepend<Object>(g)).OfType<T>().Distinct().ToArray();
+            PlayerLoop.objects.Where(g => g.activeInHierarchy).SelectMany(g => g.components.Prepend<Object>(g)).OfType<T>().ToArray();
     }
 
     public enum FindObjectsSortMode { None, InstanceID }

@@ -62,7 +62,7 @@ public class ConfigTests : WorldTest
         Near(new Vector3(0, 0, 1), bounds.position);
         Near(Vector3.one * 2, bounds.Find("radius").lossyScale);
 
-        var grab = Root.TransformPoint(new Vector3(0.75f, 0, 0));
+        var grab = XArrow;
         Drag(grab, grab + Vector3.right);
         Near(new Vector3(1, 0, 1), bounds.position);
     }

@@ -8,7 +8,7 @@ public class MoveTests : WorldTest
     public void DraggingTheXArrowMovesTheSelectionAlongXAndShowsTheDistance()
     {
         Select("wall_b");
-        var grab = Root.TransformPoint(new Vector3(0.75f, 0, 0));
+        var grab = XArrow;
         Drag(grab, grab + new Vector3(1.5f, 0, 0));
         Assert.Equal("+1.5 m", ChangeTooltip);
         W.Run("up");
@@ -59,7 +59,7 @@ public class MoveTests : WorldTest
         W.Run("choose SpaceDropdown 1", "frame 1");
         Near(turned, Root.rotation);
 
-        var grab = Root.TransformPoint(new Vector3(0.75f, 0, 0));
+        var grab = XArrow;
         Drag(grab, grab + turned * Vector3.right);
         W.Run("up");
         Near(new Vector3(2, 0, 1) + turned * Vector3.right, P("wall_c").position);
@@ -70,7 +70,7 @@ public class MoveTests : WorldTest
     public void SnapRoundsMovesWithCtrlAndTurnsInSnapMode()
     {
         Select("wall_b");
-        var grab = Root.TransformPoint(new Vector3(0.75f, 0, 0));
+        var grab = XArrow;
         W.Run("hold LeftCtrl");
         Drag(grab, grab + new Vector3(0.8f, 0, 0));
         Assert.Equal("+1 m", ChangeTooltip);

@@ -47,7 +47,7 @@ public class MultiplayerTests : WorldTest
     public void ResetPutsThePiecesBackWhereTheyWereWhenSelectedAndCanBeUndone()
     {
         Select("wall_b");
-        var grab = Root.TransformPoint(new Vector3(0.75f, 0, 0));
+        var grab = XArrow;
         Drag(grab, grab + Vector3.right);
         W.Run("up", "click MenuButton", "click ResetButton");
         Near(new Vector3(0, 0, 1), P("wall_b").position);

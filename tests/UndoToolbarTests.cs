@@ -11,7 +11,7 @@ public class UndoToolbarTests : WorldTest
 
     void MoveWallB()
     {
-        var grab = Root.TransformPoint(new Vector3(0.75f, 0, 0));
+        var grab = XArrow;
         Drag(grab, grab + Vector3.right);
         W.Run("up");
     }

@@ -23,6 +23,8 @@ public abstract class WorldTest : IDisposable
     protected Transform P(string name) => W.Piece(name).transform;
     protected Vector3 C(string name) => P(name).GetComponentInChildren<Renderer>().bounds.center;
     protected Transform Root => GameObject.Find("RuntimeGizmoRoot").transform;
+    // A point on the X arrow's stem.
+    protected Vector3 XArrow => Root.TransformPoint(new Vector3(0.75f, 0, 0));
     protected ZDO Zdo(string name) => P(name).GetComponent<ZNetView>().GetZDO();
 
     protected string ChangeTooltip
