@@ -39,7 +39,6 @@ namespace UnityEngine
         internal bool alive;
         bool activeSelfValue = true;
         public int layer;
-        public GameObject gameObject => this;
         public Transform transform => (Transform)components[0];
         public bool activeSelf => activeSelfValue;
         public bool activeInHierarchy => alive;

@@ -172,8 +172,6 @@ namespace UnityEngine
         public static Color white => new(1, 1, 1, 1);
         public static Color gray => new(0.5f, 0.5f, 0.5f, 1);
         public static Color clear => new(0, 0, 0, 0);
-        public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
-        public static bool operator !=(Color x, Color y) => !(x == y);
     }
 
     public struct Bounds

@@ -35,9 +35,9 @@ public class ZDO
     public uint DataRevision { get; set; }
     public long Owner { get; private set; }
 
-    public void SetPosition(Vector3 pos) { position = pos; DataRevision++; }
+    public void SetPosition(Vector3 pos) => position = pos;
     public Vector3 GetPosition() => position;
-    public void SetRotation(Quaternion rot) { rotation = rot; DataRevision++; }
+    public void SetRotation(Quaternion rot) => rotation = rot;
     public Quaternion GetRotation() => rotation;
     public void SetOwner(long uid) => Owner = uid;
     public void Set(string name, float value) { floats[name] = value; DataRevision++; }

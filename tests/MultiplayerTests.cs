@@ -56,8 +56,17 @@ public class MultiplayerTests : WorldTest
     }
 
     [Fact]
-    public void MovesAreSentAndARemoteMovePlacesThePieceAndResetsItsSupport()
+    public void ARemoteMoveBeforeTheToggleKeyPlacesThePieceAndOwnMovesAreSent()
     {
+        var wall = P("wall_c").GetComponent<WearNTear>();
+        Assert.Equal(100f, wall.GetSupport());
+        W.Run("frame 1");
+        Arrive(Other, PrecisionMove.RPC_UpdatePiece, Id("wall_c"), new Vector3(2, 3, 1), Quaternion.Euler(0, 30, 0));
+        Assert.Null(Gizmo);
+        Near(new Vector3(2, 3, 1), P("wall_c").position);
+        Near(Quaternion.Euler(0, 30, 0), P("wall_c").rotation);
+        Assert.Equal(0f, wall.GetSupport());
+
         Select("wall_b");
         var revision = Zdo("wall_b").DataRevision;
         Gizmo.MoveSelectedOneSnap(Vector3.up);
@@ -67,13 +76,6 @@ public class MultiplayerTests : WorldTest
         Near(new Vector3(0, 0.5f, 1), (Vector3)sent.Args[1]);
         Assert.True(Zdo("wall_b").DataRevision > revision);
         Assert.Contains(Id("wall_b"), ZDOMan.instance.m_clientChangeQueue);
-
-        var wall = P("wall_c").GetComponent<WearNTear>();
-        Assert.Equal(100f, wall.GetSupport());
-        Arrive(Other, PrecisionMove.RPC_UpdatePiece, Id("wall_c"), new Vector3(2, 3, 1), Quaternion.Euler(0, 30, 0));
-        Near(new Vector3(2, 3, 1), P("wall_c").position);
-        Near(Quaternion.Euler(0, 30, 0), P("wall_c").rotation);
-        Assert.Equal(0f, wall.GetSupport());
     }
 
     [Fact]

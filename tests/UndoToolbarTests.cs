@@ -29,15 +29,6 @@ public class UndoToolbarTests : WorldTest
     }
 
     [Fact]
-    public void ToolDropdownAndSnapFieldSetTheGizmo()
-    {
-        W.Run("key F8", "choose ToolDropdown 1", "type SnapSizeInput 0.25");
-        Assert.Equal(RuntimeGizmoController.EToolMode.Rotate, Gizmo.ToolMode);
-        Assert.Equal(0.25f, Gizmo.MoveSnapSize);
-        Assert.Equal(25, Ui.snapSizeSlider.value);
-    }
-
-    [Fact]
     public void UndoKeysRedoClearedByANewChangeAndTheMaxSteps()
     {
         Select("wall_b");

@@ -35,6 +35,7 @@ public class PrecisionMove : BaseUnityPlugin
     private ConfigEntry<float> maxPlayerDistance;
     private GizmoPrefabHelper prefabHelper;
     private RuntimeGizmoController gizmo;
+    private ZRoutedRpc registeredRpc;
 
     internal void Awake()
     {
@@ -85,6 +86,13 @@ public class PrecisionMove : BaseUnityPlugin
 
     internal void Update()
     {
+        if (ZRoutedRpc.instance != null && ZRoutedRpc.instance != registeredRpc)
+        {
+            registeredRpc = ZRoutedRpc.instance;
+            registeredRpc.Register<ZDOID, Vector3, Quaternion>(RPC_UpdatePiece, RPC_OnUpdatePiece);
+            registeredRpc.Register<ZDOID, int>(RPC_SelectionChanged, RPC_OnSelectionChanged);
+        }
+
         if (Keyboard.current != null && Keyboard.current[toggleKey.Value].wasPressedThisFrame)
         {
             if (gizmo == null)
@@ -134,9 +142,6 @@ public class PrecisionMove : BaseUnityPlugin
             }
         };
         gizmo.OnResetClicked += gizmo.ResetPiecesPose;
-
-        ZRoutedRpc.instance.Register<ZDOID, Vector3, Quaternion>(RPC_UpdatePiece, RPC_OnUpdatePiece);
-        ZRoutedRpc.instance.Register<ZDOID, int>(RPC_SelectionChanged, RPC_OnSelectionChanged);
 
         foreach (var bind in gizmoBindings) bind(gizmo);
     }
