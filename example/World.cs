@@ -57,6 +57,16 @@ public class World : IDisposable
     public GameObject Ui(string name) => Gizmo.GetComponentsInChildren<Transform>(true).First(t => t.name == name).gameObject;
     public T Ui<T>(string name) => Ui(name).GetComponent<T>();
 
+    // The change tooltip's text while it shows, else null.
+    public string ChangeTooltip
+    {
+        get
+        {
+            var panel = TooltipPanel.Get(TooltipPanel.Type.ChangeTooltip);
+            return panel && panel.gameObject.activeSelf ? panel.GetComponentInChildren<Text>(true).text : null;
+        }
+    }
+
     // The screen point of a world position, as a command argument.
     public string At(Vector3 p)
     {
@@ -204,8 +214,9 @@ public class World : IDisposable
             case "release": InputState.SetKey(K(), false); break;
             case "key": InputState.SetKey(K(), true); InputState.SetKey(K(), false); break;
             case "click":
-                InputState.MoveMouse(Ui(a[1]).transform.position);
-                EventSystem.current.Click(Ui(a[1]));
+                var target = Ui(a[1]);
+                InputState.MoveMouse(target.transform.position);
+                EventSystem.current.Click(target);
                 break;
             case "choose": Ui<Dropdown>(a[1]).value = int.Parse(a[2]); break;
             case "slide": Ui<Slider>(a[1]).value = F(2); break;
@@ -233,8 +244,7 @@ public class World : IDisposable
         var root = GameObject.Find("RuntimeGizmoRoot");
         sb.AppendLine(root ? $"gizmo at {root.transform.position} screen ({At(root.transform.position)})" : "gizmo hidden");
         if (!Gizmo) return sb.ToString();
-        var change = TooltipPanel.Get(TooltipPanel.Type.ChangeTooltip);
-        if (change && change.gameObject.activeSelf) sb.AppendLine($"change tooltip: {change.GetComponentInChildren<Text>(true).text}");
+        if (ChangeTooltip is string change) sb.AppendLine($"change tooltip: {change}");
         var ui = Gizmo.uiManager;
         sb.AppendLine($"toolbar: tool {ui.toolCombobox.value} pivot {ui.pivotCombobox.value} space {ui.spaceCombobox.value} snap {ui.snapToggle.isOn}"
             + $" move {ui.snapSizeInput.text} ({ui.snapSizeSlider.value}) turn {ui.snapRotateSizeInput.text} ({ui.snapRotateSizeSlider.value})");

@@ -1,6 +1,8 @@
 // Stand-in for Unity's math types (UnityEngine): vectors, quaternions, bounds, rects, planes, rays, colours.
 // Written from the mod's calls; the maths is real.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -181,6 +183,14 @@ namespace UnityEngine
         public Vector3 size => extents * 2f;
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
+        // The smallest box holding the points; an empty box at `none` when there are none.
+        internal static Bounds Around(IEnumerable<Vector3> points, Vector3 none)
+        {
+            var list = points.ToList();
+            var b = new Bounds(list.Count > 0 ? list[0] : none, Vector3.zero);
+            foreach (var p in list) b.Encapsulate(p);
+            return b;
+        }
         internal Vector3 Corner(int i) => center + Vector3.Scale(extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
         public void Encapsulate(Vector3 p)
         {

@@ -27,15 +27,14 @@ namespace UnityEngine
         // The collider's triangles in world space.
         internal abstract IEnumerable<Vector3[]> Triangles();
 
-        public Bounds bounds
+        public Bounds bounds => Bounds.Around(Triangles().SelectMany(t => t), transform.position);
+
+        // A mesh's triangles, each corner taken to world space.
+        protected static IEnumerable<Vector3[]> Triangles(Mesh mesh, Func<Vector3, Vector3> toWorld)
         {
-            get
-            {
-                var points = Triangles().SelectMany(t => t).ToList();
-                var b = new Bounds(points.Count > 0 ? points[0] : transform.position, Vector3.zero);
-                foreach (var p in points) b.Encapsulate(p);
-                return b;
-            }
+            var v = mesh.vertices; var tri = mesh.triangles;
+            for (int i = 0; i + 2 < tri.Length; i += 3)
+                yield return new[] { toWorld(v[tri[i]]), toWorld(v[tri[i + 1]]), toWorld(v[tri[i + 2]]) };
         }
 
         internal bool Raycast(Ray ray, float maxDistance, out RaycastHit hit)
@@ -72,27 +71,15 @@ namespace UnityEngine
     {
         public Mesh sharedMesh;
 
-        internal override IEnumerable<Vector3[]> Triangles()
-        {
-            if (sharedMesh == null) yield break;
-            var v = sharedMesh.vertices; var tri = sharedMesh.triangles;
-            for (int i = 0; i + 2 < tri.Length; i += 3)
-                yield return new[] { transform.TransformPoint(v[tri[i]]), transform.TransformPoint(v[tri[i + 1]]), transform.TransformPoint(v[tri[i + 2]]) };
-        }
+        internal override IEnumerable<Vector3[]> Triangles() =>
+            sharedMesh == null ? Enumerable.Empty<Vector3[]>() : Triangles(sharedMesh, transform.TransformPoint);
     }
 
     public class BoxCollider : Collider
     {
         public Vector3 center, size = Vector3.one;
 
-        internal override IEnumerable<Vector3[]> Triangles()
-        {
-            var mesh = Mesh.Box(size);
-            for (int i = 0; i < mesh.triangles.Length; i += 3)
-                yield return new[] { Point(mesh.vertices[mesh.triangles[i]]), Point(mesh.vertices[mesh.triangles[i + 1]]), Point(mesh.vertices[mesh.triangles[i + 2]]) };
-        }
-
-        Vector3 Point(Vector3 local) => transform.TransformPoint(center + local);
+        internal override IEnumerable<Vector3[]> Triangles() => Triangles(Mesh.Box(size), p => transform.TransformPoint(center + p));
     }
 
     public class Rigidbody : Component
@@ -103,7 +90,6 @@ namespace UnityEngine
     public static class Physics
     {
         internal static readonly List<Collider> colliders = new();
-        static readonly bool[,] ignoredLayers = new bool[32, 32];
 
         static IEnumerable<Collider> Live(int layerMask) =>
             colliders.Where(c => c && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0).ToList();
@@ -178,8 +164,8 @@ namespace UnityEngine
             }).ToArray();
         }
 
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) =>
-            ignoredLayers[layer1, layer2] = ignoredLayers[layer2, layer1] = ignore;
+        // No bodies are simulated here, so there are no collisions to ignore.
+        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) { }
     }
 
     public class Camera : Behaviour
@@ -195,9 +181,13 @@ namespace UnityEngine
         float TanHalf => Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
         float Aspect => (float)pixelWidth / pixelHeight;
 
+        // From the camera through a screen point, one unit deep.
+        Vector3 ViewDirection(Vector3 p) =>
+            transform.rotation * new Vector3((p.x / pixelWidth * 2 - 1) * TanHalf * Aspect, (p.y / pixelHeight * 2 - 1) * TanHalf, 1);
+
         public Ray ScreenPointToRay(Vector3 p)
         {
-            Vector3 dir = transform.rotation * new Vector3((p.x / pixelWidth * 2 - 1) * TanHalf * Aspect, (p.y / pixelHeight * 2 - 1) * TanHalf, 1);
+            Vector3 dir = ViewDirection(p);
             return new Ray(transform.position + dir * nearClipPlane, dir);
         }
 
@@ -207,8 +197,7 @@ namespace UnityEngine
             return new Vector3((v.x / (v.z * TanHalf * Aspect) + 1) / 2 * pixelWidth, (v.y / (v.z * TanHalf) + 1) / 2 * pixelHeight, v.z);
         }
 
-        public Vector3 ScreenToWorldPoint(Vector3 p) =>
-            transform.position + transform.rotation * new Vector3((p.x / pixelWidth * 2 - 1) * TanHalf * Aspect * p.z, (p.y / pixelHeight * 2 - 1) * TanHalf * p.z, p.z);
+        public Vector3 ScreenToWorldPoint(Vector3 p) => transform.position + ViewDirection(p) * p.z;
 
         public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer)
         {
@@ -234,11 +223,7 @@ namespace UnityEngine
         public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
         public void RecalculateNormals() { } // normals only serve the renderer, which is not rebuilt
 
-        public void RecalculateBounds()
-        {
-            bounds = new Bounds(vertices.Length > 0 ? vertices[0] : Vector3.zero, Vector3.zero);
-            foreach (var v in vertices) bounds.Encapsulate(v);
-        }
+        public void RecalculateBounds() => bounds = Bounds.Around(vertices, Vector3.zero);
 
         // A box of the given size around the origin, as the engine's built-in cube.
         public static Mesh Box(Vector3 size)
@@ -303,10 +288,7 @@ namespace UnityEngine
             {
                 var mesh = GetComponent<MeshFilter>()?.sharedMesh;
                 if (mesh == null) return new Bounds(transform.position, Vector3.zero);
-                var b = new Bounds(transform.TransformPoint(mesh.bounds.center), Vector3.zero);
-                for (int i = 0; i < 8; i++)
-                    b.Encapsulate(transform.TransformPoint(mesh.bounds.Corner(i)));
-                return b;
+                return Bounds.Around(Enumerable.Range(0, 8).Select(i => transform.TransformPoint(mesh.bounds.Corner(i))), transform.position);
             }
         }
     }

@@ -15,7 +15,7 @@ public class SelectionTests : WorldTest
         Select("wall_b");
         Assert.True(Selected("wall_b"));
         Assert.Single(Gizmo.SelectedObjects);
-        Assert.Equal(new Vector3(0, 0.5f, 1), GameObject.Find("RuntimeGizmoRoot").transform.position);
+        Assert.Equal(new Vector3(0, 0.5f, 1), Root.position);
 
         Assert.True(Outline.enabled);
         var commands = Buffers.Single().Commands;
@@ -25,7 +25,7 @@ public class SelectionTests : WorldTest
         Assert.Equal("Hidden/SelectionOutlineComposite", ((Material)commands.Single(c => c.Op == "Blit").Args[2]).shader.name);
 
         W.Run("choose PivotDropdown 1", "frame 1");
-        Assert.Equal(P("wall_b").position, GameObject.Find("RuntimeGizmoRoot").transform.position);
+        Assert.Equal(P("wall_b").position, Root.position);
     }
 
     [Fact]
@@ -46,7 +46,7 @@ public class SelectionTests : WorldTest
         Select("wall_a", "wall_b");
         Assert.True(Selected("wall_a") && Selected("wall_b"));
 
-        var id = P("wall_a").GetComponent<ZNetView>().GetZDO().m_uid;
+        var id = Zdo("wall_a").m_uid;
         W.Run("hold LeftShift", $"mouse {W.At(C("wall_a"))}", "down", "up");
         Assert.False(Selected("wall_a"));
         Assert.True(Selected("wall_b"));

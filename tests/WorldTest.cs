@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.UI;
 using ValheimPrecisionMove;
 using Xunit;
 
@@ -27,14 +26,7 @@ public abstract class WorldTest : IDisposable
     protected Vector3 XArrow => Root.TransformPoint(new Vector3(0.75f, 0, 0));
     protected ZDO Zdo(string name) => P(name).GetComponent<ZNetView>().GetZDO();
 
-    protected string ChangeTooltip
-    {
-        get
-        {
-            var panel = TooltipPanel.Get(TooltipPanel.Type.ChangeTooltip);
-            return panel.gameObject.activeSelf ? panel.GetComponentInChildren<Text>(true).text : null;
-        }
-    }
+    protected string ChangeTooltip => W.ChangeTooltip;
 
     protected static void Near(Vector3 expected, Vector3 actual, float tolerance = 0.01f) =>
         Assert.True(Vector3.Distance(expected, actual) < tolerance, $"expected {expected}, got {actual}");
