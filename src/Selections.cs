@@ -398,20 +398,21 @@ namespace ValheimPrecisionMove
             float depth = (far - near) * 0.5f;
             float sampleDepth = near + depth;
 
-            // Rect corners at a single sample depth
+            // Center at a single sample depth
             Ray centerRay = mainCam.ScreenPointToRay(screenRect.center);
             center = centerRay.GetPoint(sampleDepth);
 
-            Vector3 wsMin = mainCam.ScreenToWorldPoint(new Vector3(screenRect.xMin, screenRect.yMin, sampleDepth));
-            Vector3 wsMax = mainCam.ScreenToWorldPoint(new Vector3(screenRect.xMax, screenRect.yMax, sampleDepth));
+            // Rect corners at the far depth, where the rect's frustum is widest
+            Vector3 wsMin = mainCam.ScreenToWorldPoint(new Vector3(screenRect.xMin, screenRect.yMin, far));
+            Vector3 wsMax = mainCam.ScreenToWorldPoint(new Vector3(screenRect.xMax, screenRect.yMax, far));
 
-            // Half extents in camera-local XY, full depth in Z
-            Vector3 localMin = mainCam.transform.InverseTransformPoint(wsMin);
-            Vector3 localMax = mainCam.transform.InverseTransformPoint(wsMax);
+            // Half extents in camera-local XY around the center, reaching both far corners, full depth in Z
+            Vector3 localMin = mainCam.transform.InverseTransformPoint(wsMin) - mainCam.transform.InverseTransformPoint(center);
+            Vector3 localMax = mainCam.transform.InverseTransformPoint(wsMax) - mainCam.transform.InverseTransformPoint(center);
 
             halfExtents = new Vector3(
-                Mathf.Abs(localMax.x - localMin.x) * 0.5f,
-                Mathf.Abs(localMax.y - localMin.y) * 0.5f,
+                Mathf.Max(Mathf.Abs(localMin.x), Mathf.Abs(localMax.x)),
+                Mathf.Max(Mathf.Abs(localMin.y), Mathf.Abs(localMax.y)),
                 depth);
         }
 
@@ -548,7 +549,10 @@ namespace ValheimPrecisionMove
             _sumZ += pos.z;
             _count = totalSetCount;
 
+            var oldCenter = _center;
             RecalculateCenter(totalSetCount);
+            // Earlier items may now lie farther from the moved center, by at most the center's shift
+            if (totalSetCount > 1) Radius += Vector3.Distance(oldCenter, _center);
             ExpandRadiusToFit(pos);
         }
 
@@ -566,7 +570,9 @@ namespace ValheimPrecisionMove
 
             _count = totalSetCount;
 
+            var oldCenter = _center;
             RecalculateCenter(totalSetCount);
+            if (totalSetCount > items.Count) Radius += Vector3.Distance(oldCenter, _center);
 
             // Check all items against newly calculated center
             for (int i = 0; i < items.Count; ++i)

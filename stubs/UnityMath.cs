@@ -120,6 +120,12 @@ namespace UnityEngine
             return new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
         }
 
+        public void ToAngleAxis(out float angle, out Vector3 axis)
+        {
+            angle = 2f * MathF.Acos(Math.Clamp(w, -1f, 1f)) * Mathf.Rad2Deg;
+            axis = new Vector3(x, y, z).normalized;
+        }
+
         public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
         public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
         public static float Angle(Quaternion a, Quaternion b)

@@ -112,6 +112,12 @@ public class MoveTests : WorldTest
         var screen = W.Camera.WorldToScreenPoint(grab);
         W.Run(FormattableString.Invariant($"mouse {screen.x + 40} {screen.y}"), "up");
         Assert.Equal(20f, Quaternion.Angle(Quaternion.identity, P("wall_b").rotation), 1);
+
+        // Snapped, small moves add up until they reach a step: 8 x 2.5° makes two steps of 11.25°.
+        W.Run("click SnapToggle", $"mouse {W.At(grab)}", "down");
+        for (int i = 1; i <= 8; i++) W.Run(FormattableString.Invariant($"mouse {screen.x + 5 * i} {screen.y}"));
+        W.Run("up");
+        Assert.Equal(42.5f, Quaternion.Angle(Quaternion.identity, P("wall_b").rotation), 1);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -38,6 +39,12 @@ public class SelectionTests : WorldTest
         Select("wall_c");
         W.Run("hold LeftShift", "mouse 400 350", "down", "mouse 700 150", "up");
         Assert.Equal(3, Gizmo.SelectedObjects.Count);
+
+        // A far piece inside a small rectangle is found too, though the box is sampled at mid depth.
+        P("wall_c").position = new Vector3(3, 0, 3);
+        var s = W.Camera.WorldToScreenPoint(C("wall_c"));
+        W.Run("release LeftShift", FormattableString.Invariant($"mouse {s.x - 10} {s.y - 10}"), "down", FormattableString.Invariant($"mouse {s.x + 10} {s.y + 10}"), "up");
+        Assert.Equal(P("wall_c"), Gizmo.SelectedObjects.Single().GetTransform());
     }
 
     [Fact]

@@ -941,13 +941,17 @@ namespace ValheimPrecisionMove
                         // Rotation angle proportional to how far the mouse moved
                         float rotationAngle = mouseDelta.magnitude * sensitivity;
 
-                        // Apply snapping if CTRL is held
+                        Quaternion deltaRot = Quaternion.AngleAxis(rotationAngle, rotationAxis);
+
+                        // Apply snapping if CTRL is held: the frames' turns add up until they reach a snap step
                         if (ctrlHeld && _rotationSnapSize > 0f)
                         {
+                            accumulatedSmoothViewRot = deltaRot * accumulatedSmoothViewRot;
+                            accumulatedSmoothViewRot.ToAngleAxis(out rotationAngle, out rotationAxis);
                             rotationAngle = Mathf.Round(rotationAngle / _rotationSnapSize) * _rotationSnapSize;
+                            deltaRot = Quaternion.AngleAxis(rotationAngle, rotationAxis);
+                            accumulatedSmoothViewRot = Quaternion.Inverse(deltaRot) * accumulatedSmoothViewRot;
                         }
-
-                        Quaternion deltaRot = Quaternion.AngleAxis(rotationAngle, rotationAxis);
 
                         foreach (var so in SelectedObjects)
                         {

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Reflection;
 using UnityEngine;
 
@@ -7,6 +8,7 @@ namespace ValheimPrecisionMove
     public class GizmoPrefabHelper : IDisposable
     {
         private const string PREFAB_NAME = "PrecisionMove";
+        private Stream stream;
         private AssetBundle assetBundle;
         private GameObject prefab;
         private GameObject instance;
@@ -18,7 +20,7 @@ namespace ValheimPrecisionMove
             try
             {
                 var assembly = Assembly.GetExecutingAssembly();
-                var stream = assembly.GetManifestResourceStream("ValheimPrecisionMove.precisionmove");
+                stream = assembly.GetManifestResourceStream("ValheimPrecisionMove.precisionmove");
                 assetBundle = AssetBundle.LoadFromStream(stream);
                 prefab = assetBundle.LoadAsset<GameObject>(PREFAB_NAME);
 
@@ -72,10 +74,13 @@ namespace ValheimPrecisionMove
                 assetBundle.Unload(true);
             }
 
+            stream?.Dispose();
+
             gizmoController = null;
             instance = null;
             prefab = null;
             assetBundle = null;
+            stream = null;
         }
     }
 }
