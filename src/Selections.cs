@@ -407,8 +407,9 @@ namespace ValheimPrecisionMove
             Vector3 wsMax = mainCam.ScreenToWorldPoint(new Vector3(screenRect.xMax, screenRect.yMax, far));
 
             // Half extents in camera-local XY around the center, reaching both far corners, full depth in Z
-            Vector3 localMin = mainCam.transform.InverseTransformPoint(wsMin) - mainCam.transform.InverseTransformPoint(center);
-            Vector3 localMax = mainCam.transform.InverseTransformPoint(wsMax) - mainCam.transform.InverseTransformPoint(center);
+            Vector3 localCenter = mainCam.transform.InverseTransformPoint(center);
+            Vector3 localMin = mainCam.transform.InverseTransformPoint(wsMin) - localCenter;
+            Vector3 localMax = mainCam.transform.InverseTransformPoint(wsMax) - localCenter;
 
             halfExtents = new Vector3(
                 Mathf.Max(Mathf.Abs(localMin.x), Mathf.Abs(localMax.x)),

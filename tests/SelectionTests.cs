@@ -40,7 +40,7 @@ public class SelectionTests : WorldTest
         W.Run("hold LeftShift", "mouse 400 350", "down", "mouse 700 150", "up");
         Assert.Equal(3, Gizmo.SelectedObjects.Count);
 
-        // A far piece inside a small rectangle is found too, though the box is sampled at mid depth.
+        // A piece beyond the box's mid depth, near a small rectangle's edge, is found too.
         P("wall_c").position = new Vector3(3, 0, 3);
         var s = W.Camera.WorldToScreenPoint(C("wall_c"));
         W.Run("release LeftShift", FormattableString.Invariant($"mouse {s.x - 10} {s.y - 10}"), "down", FormattableString.Invariant($"mouse {s.x + 10} {s.y + 10}"), "up");
