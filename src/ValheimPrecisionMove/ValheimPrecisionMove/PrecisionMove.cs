@@ -41,7 +41,7 @@ public class PrecisionMove : BaseUnityPlugin
     {
         instance = this;
         logger = Logger;
-        RuntimeGizmoController.logger = new ValheimLoggerAdatper(Logger);
+        RuntimeGizmoController.logger = new ValheimLoggerAdapter(Logger);
         ConfigExtensions.DefaultDispose = gameObject.AddComponent<DisposeOnDestroy>();
 
         toggleKey = Config.Bind("General", "ToggleKey", Key.F8, "Key that shows or hides the gizmo", order--);

@@ -2,10 +2,10 @@ using BepInEx.Logging;
 
 namespace ValheimPrecisionMove;
 
-public class ValheimLoggerAdatper : ILoggerAdapter
+public class ValheimLoggerAdapter : ILoggerAdapter
 {
     public ManualLogSource LogSource { get; set; }
-    public ValheimLoggerAdatper(ManualLogSource logSource)
+    public ValheimLoggerAdapter(ManualLogSource logSource)
     {
         LogSource = logSource;
     }
