@@ -300,16 +300,16 @@ public class RuntimeScreenSpaceOutline : MonoBehaviour {
           continue;
         }
 
-        var index = 1;
+        var subMeshCount = 1;
         if (renderer.TryGetComponent<MeshFilter>(out var meshFilter) && meshFilter.sharedMesh != null) {
-          index = meshFilter.sharedMesh.subMeshCount;
+          subMeshCount = meshFilter.sharedMesh.subMeshCount;
         }
 
         _cmdBuffer.SetGlobalColor(ObjectIDProperty, idColor);
 
         var materials = renderer.sharedMaterials;
 
-        for (var subMeshIndex = 0; subMeshIndex < index; subMeshIndex++) {
+        for (var subMeshIndex = 0; subMeshIndex < subMeshCount; subMeshIndex++) {
           Texture texture = Texture2D.whiteTexture;
           float cutoff = 0f;
 

@@ -648,11 +648,11 @@ namespace ValheimPrecisionMove
 
         private void RecalculateCenter(int totalCount)
         {
-            double inv = totalCount; // * (1.0 / totalCount) slightly faster but less accurate placements
+            // Divided: * (1.0 / totalCount) slightly faster but less accurate placements
             Center = new Vector3(
-                (float)(_sumX / inv),
-                (float)(_sumY / inv),
-                (float)(_sumZ / inv));
+                (float)(_sumX / totalCount),
+                (float)(_sumY / totalCount),
+                (float)(_sumZ / totalCount));
         }
 
         private void ExpandRadiusToFit(Vector3 position)
