@@ -74,7 +74,7 @@ namespace ValheimPrecisionMove
             if (!IsSelecting || selectionBoxUI == null)
                 return;
 
-            Vector3 curMousePos = (Vector3)Mouse.current.position.ReadValue();
+            Vector3 curMousePos = Mouse.current.position.ReadValue();
 
             if (enableBoxSelection && Vector3.Distance(selectStartMousePos, curMousePos) > 5f)
             {

@@ -23,17 +23,12 @@ public static class ZDOExtensions
 
     public static void ResetSupport(this WearNTear wnt)
     {
-        var ClearCachedSupport = PrecisionMove.WearNTear_ClearCachedSupport;
-        var clearCacheFlag = PrecisionMove.WearNTear_m_clearCachedSupport;
-
         // Support system resets after a position/rotation change.
-        ClearCachedSupport(wnt);
-        clearCacheFlag(wnt) = false;
+        PrecisionMove.WearNTear_ClearCachedSupport(wnt);
+        PrecisionMove.WearNTear_m_clearCachedSupport(wnt) = false;
 
-        var SetupColliders = PrecisionMove.WearNTear_SetupColliders;
-        SetupColliders(wnt);
+        PrecisionMove.WearNTear_SetupColliders(wnt);
 
-        var UpdateSupport = PrecisionMove.WearNTear_UpdateSupport;
-        UpdateSupport(wnt);
+        PrecisionMove.WearNTear_UpdateSupport(wnt);
     }
 }
